@@ -137,7 +137,7 @@ namespace CamooZESDPlugin
                     
                     string apppath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
                     Directory.CreateDirectory(Path.Combine(apppath, "CamooZ6"));
-                    string cmdfilepath = Path.Combine(apppath, "CamooZ6\\command.cmf");
+                    string cmdfilepath = Path.Combine(apppath, "CamooZ6", "command.cmf");
 
                     // File.Create truncates an existing file. The query command and this profile
                     // command share one path, so the file holds only the latest command.
@@ -248,7 +248,7 @@ namespace CamooZESDPlugin
             {
                 string apppath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
                 Directory.CreateDirectory(Path.Combine(apppath, "CamooZ6"));
-                string cmdfilepath = Path.Combine(apppath, "CamooZ6\\command.cmf");
+                string cmdfilepath = Path.Combine(apppath, "CamooZ6", "command.cmf");
 
                 using (var fs = File.Create(cmdfilepath))
                 {
@@ -263,7 +263,7 @@ namespace CamooZESDPlugin
                 // then, the fallback entry is sent instead.
                 System.Threading.Thread.Sleep(200);
                 logme("SendCamProfileListToPI path: " + apppath);
-                string pathString = Path.Combine(apppath, "CamooZ6\\queryresult.qrs");
+                string pathString = Path.Combine(apppath, "CamooZ6", "queryresult.qrs");
                 if (System.IO.File.Exists(pathString))
                 {
                     var lines = File.ReadLines(pathString);
