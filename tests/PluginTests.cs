@@ -59,9 +59,9 @@ namespace Tests
         public List<JObject> End()
         {
             process.StandardInput.Close();
-            Errors = process.StandardError.ReadToEndAsync().WaitAsync(TimeSpan.FromSeconds(10)).Result;
             Assert.True(process.WaitForExit(10000), "the plugin did not end");
             process.WaitForExit();
+            Errors = process.StandardError.ReadToEnd();
             Assert.Equal(0, process.ExitCode);
             return messages.GetConsumingEnumerable().ToList();
         }
