@@ -3,6 +3,7 @@
 // plugin sends as one line, sends each line of its input to the plugin, and closes at the end of input.
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
@@ -24,13 +25,9 @@ namespace StreamDeck
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
 
-            var start = new ProcessStartInfo(args[0]);
-            foreach (var arg in args[1..])
-            {
-                start.ArgumentList.Add(arg);
-            }
             string[] hostArgs = { "-port", port.ToString(), "-pluginUUID", Guid.NewGuid().ToString(), "-registerEvent", "registerPlugin", "-info", "{\"application\":{\"platform\":\"linux\",\"version\":\"6.0\"},\"devices\":[]}" };
-            foreach (var arg in hostArgs)
+            var start = new ProcessStartInfo(args[0]);
+            foreach (var arg in args[1..].Concat(hostArgs))
             {
                 start.ArgumentList.Add(arg);
             }
