@@ -269,9 +269,10 @@ namespace CamooZESDPlugin
                     var lines = File.ReadLines(pathString);
                     foreach (var line in lines)
                     {
-                        // Each line becomes a single-quoted item followed by a comma. For example,
-                        // lines A and B give 'A','B', after the trailing comma is trimmed.
-                        output = output + "'" + line + "'" + ",";
+                        // Each line becomes a JSON string, quotes and backslashes escaped, followed
+                        // by a comma. For example, lines A and B give "A","B", after the trailing
+                        // comma is trimmed.
+                        output = output + JsonConvert.ToString(line) + ",";
                         logme("SendCamProfileListToPI camEntry: " + line);
                     }
 
@@ -289,8 +290,8 @@ namespace CamooZESDPlugin
                 }
                 logme("SendCamProfileListToPI output: " + output);
 
-                // With A and B this yields {'CamProfile':['A','B']}, and an empty file yields an
-                // empty array. JObject.Parse accepts the single quotes.
+                // With A and B this yields {'CamProfile':["A","B"]}, and an empty file yields an
+                // empty array. JObject.Parse accepts the single quotes of the key and the fallback.
                 jsondata = "{" + @"'CamProfile':[" + output + "]" + "}";
                 logme("SendCamProfileListToPI jsonData: " + jsondata);
 

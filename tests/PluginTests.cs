@@ -121,9 +121,9 @@ namespace Tests
             host.Send("propertyInspectorDidAppear", "com.oblador.camooz", "key2");
             AssertMessage("{'event':'sendToPropertyInspector','action':'com.oblador.camooz','context':'key2','payload':{'CamProfile':['Please start CamooZ.exe!']}}", host.Next());
 
-            File.WriteAllLines(host.CamFile("queryresult.qrs"), new[] { "Studio", "Night mode" });
+            File.WriteAllLines(host.CamFile("queryresult.qrs"), new[] { "Studio", "Night mode", "Dad's room" });
             host.Send("propertyInspectorDidAppear", "com.oblador.camooz", "key2");
-            AssertMessage("{'event':'sendToPropertyInspector','action':'com.oblador.camooz','context':'key2','payload':{'CamProfile':['Studio','Night mode']}}", host.Next());
+            AssertMessage("{'event':'sendToPropertyInspector','action':'com.oblador.camooz','context':'key2','payload':{'CamProfile':['Studio','Night mode',\"Dad's room\"]}}", host.Next());
             Assert.Equal(new[] { "[IPC]", "command=IPC_querycams" }, File.ReadAllLines(host.CamFile("command.cmf")));
             Assert.False(File.Exists(host.CamFile("queryresult.qrs")));
             Assert.Empty(host.End());
