@@ -58,11 +58,11 @@ namespace CamooZESDPlugin
             parserResult.WithParsed(o => RunPlugin(o));  // only continue if there were valid commandline args passed by the streamdeck software
         }
 
-        static void logme(string erinn)
+        static void logme(string message)
         {
             // Debug.WriteLine only reaches attached listeners, and the call is compiled only when
             // DEBUG is defined.
-            System.Diagnostics.Debug.WriteLine("##### CamooZ Streamdeck Plugin V 1.3 " + erinn);
+            System.Diagnostics.Debug.WriteLine("##### CamooZ Streamdeck Plugin V 1.3 " + message);
         }
         private static void RunPlugin(Options options)
         {
